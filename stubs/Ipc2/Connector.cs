@@ -42,9 +42,9 @@ namespace Ixvera.Proglibs.Ipc2
                         }
                     }
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
-                    // The listener was stopped.
+                    // The listener was stopped, possibly before this thread first accepted.
                 }
             }) { IsBackground = true }.Start();
         }
